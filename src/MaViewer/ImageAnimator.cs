@@ -66,11 +66,19 @@ namespace MaViewer
             this.frameDelays = new int[this.maxFrameCount];
             this.piDelay = image.GetPropertyItem(FrameDelay);
             this.piLoopCount = image.GetPropertyItem(Frames);
+            // libgdiplus holds only the active frame's delay, so a list shorter than one per frame
+            // is read again after selecting each frame.
+            bool perFrame = this.piDelay.Value.Length < this.maxFrameCount * 4;
             for (int i = 0; i < this.maxFrameCount; i++)
             {
+                if (perFrame)
+                {
+                    image.SelectActiveFrame(this.dimension, i);
+                    this.piDelay = image.GetPropertyItem(FrameDelay);
+                }
                 // Each delay is a 4-byte integer in hundredths of a second, one per frame in
                 // order.
-                this.frameDelays[i] = System.BitConverter.ToInt32(this.piDelay.Value, (i * 4));
+                this.frameDelays[i] = System.BitConverter.ToInt32(this.piDelay.Value, perFrame ? 0 : (i * 4));
             }
             this.maxLoopCount = System.BitConverter.ToInt16(this.piLoopCount.Value, 0);
 
