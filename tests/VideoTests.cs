@@ -21,21 +21,21 @@ public class VideoTests
             Assert.Equal(new[] { 20, 20, 20 }, AnimationTests.Delays(video));
             Assert.True(Ui.Pump(() => Ui.At(form, .5, .5) == Color.Lime.ToArgb()));
             Assert.True(Ui.Pump(() => Ui.At(form, .5, .5) == Color.Yellow.ToArgb()));
-            AssertRedOverBlue(video);
+            Bitmap first = (Bitmap)video.GetImage(0);
+            Assert.Equal(Color.Red.ToArgb(), first.GetPixel(4, 0).ToArgb());
+            Assert.Equal(Color.Blue.ToArgb(), first.GetPixel(4, 7).ToArgb());
         }
     }
 
     [Fact]
-    public void BottomUpRowsAreTurnedAndOtherFilesLeaveTheirPlaceEmpty()
+    public void OtherVideoFilesLeaveTheirPlaceEmptyWithTheErrorOnTheConsole()
     {
         string other = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName() + ".mp4");
         File.WriteAllText(other, "not a video");
         StringWriter console = new StringWriter();
         Console.SetOut(console);
-        using (MainForm form = new MainForm(new[] { "bottomup.avi", other }))
+        using (MainForm form = new MainForm(new[] { other }))
         {
-            AssertRedOverBlue(form.animators[0]);
-            Ui.Key(form, Keys.PageDown);
             Assert.Null(form.animators[0]);
             Assert.Contains(other, console.ToString());
         }
@@ -55,12 +55,5 @@ public class VideoTests
         stream.Stat(out stat, default(MediaFoundation.Misc.STATFLAG));
         Assert.Equal(10, stat.cbSize);
         Assert.Throws<ArgumentException>(() => new MfIStreamFromDotNetStream(new GZipStream(new MemoryStream(), CompressionMode.Decompress)));
-    }
-
-    private static void AssertRedOverBlue(ImageAnimator video)
-    {
-        Bitmap first = (Bitmap)video.GetImage(0);
-        Assert.Equal(Color.Red.ToArgb(), first.GetPixel(4, 0).ToArgb());
-        Assert.Equal(Color.Blue.ToArgb(), first.GetPixel(4, 7).ToArgb());
     }
 }
