@@ -25,6 +25,17 @@ public class AnimationTests
             for (int i = 0; i < 3; i++) Ui.Key(form, Keys.Left);
             Assert.Equal(0, gif.GetCurrentFrame());
             Assert.Equal(Color.Red.ToArgb(), Ui.At(form, .5, .5));
+            // Stopped and started again within one frame, it plays on.
+            Ui.Key(form, Keys.Space);
+            Ui.Pump(() => false, 50);
+            Ui.Key(form, Keys.Space);
+            Ui.Key(form, Keys.Space);
+            Assert.True(Ui.Pump(() => gif.GetCurrentFrame() == 2));
+        }
+        // The same frames with no loop-count extension, as some editors save them.
+        using (MainForm form = Ui.Open("noloop.gif"))
+        {
+            Assert.True(Ui.Pump(() => Ui.At(form, .5, .5) == Color.Lime.ToArgb()));
         }
     }
 

@@ -14,9 +14,9 @@ namespace MaViewer
         {
             if (m.Msg == WM_NCHITTEST)
             {
-                // LParam carries screen coordinates, x in the low word and y in the high word; the
-                // shift keeps the sign of y.
-                var pos = this.PointToClient(new System.Drawing.Point(m.LParam.ToInt32() & 0xFFFF, m.LParam.ToInt32() >> 16));
+                // LParam carries screen coordinates, x in the low word and y in the high word, each
+                // signed, as screens left of or above the primary one give negative values.
+                var pos = this.PointToClient(new System.Drawing.Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16)));
 
                 // The one pixel of slack lets points just outside the client edge still count as
                 // inside the panel.

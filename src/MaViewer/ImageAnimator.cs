@@ -65,7 +65,8 @@ namespace MaViewer
             this.maxFrameCount = image.GetFrameCount(dimension);
             this.frameDelays = new int[this.maxFrameCount];
             this.piDelay = image.GetPropertyItem(FrameDelay);
-            this.piLoopCount = image.GetPropertyItem(Frames);
+            // A GIF without a loop-count extension has no such tag and loops for ever, as with 0.
+            this.piLoopCount = System.Array.IndexOf(image.PropertyIdList, Frames) >= 0 ? image.GetPropertyItem(Frames) : null;
             // libgdiplus holds only the active frame's delay, so a list shorter than one per frame
             // is read again after selecting each frame.
             bool perFrame = this.piDelay.Value.Length < this.maxFrameCount * 4;
@@ -80,7 +81,7 @@ namespace MaViewer
                 // order.
                 this.frameDelays[i] = System.BitConverter.ToInt32(this.piDelay.Value, perFrame ? 0 : (i * 4));
             }
-            this.maxLoopCount = System.BitConverter.ToInt16(this.piLoopCount.Value, 0);
+            this.maxLoopCount = this.piLoopCount == null ? 0 : System.BitConverter.ToInt16(this.piLoopCount.Value, 0);
 
             image.SelectActiveFrame(this.dimension, 0);
 
@@ -110,11 +111,15 @@ namespace MaViewer
         public void StartAnimation()
         {
 
-            // A task still running is left alone, so calling this twice does not start a second
-            // loop.
-            if (this.animationTask == null || this.animationTask.IsFaulted || this.animationTask.IsCanceled)
+            // A running loop is left alone, so calling this twice does not start a second loop; one
+            // that is only stopping is replaced, and ends without clearing its successor. The lock
+            // lets the new loop read its own task.
+            lock (refreshLock)
             {
-                this.animationTask = System.Threading.Tasks.Task.Run(() => { this.AnimationTask(); });
+                if (this.animationTask == null || !this.animationFlag || this.animationTask.IsFaulted || this.animationTask.IsCanceled)
+                {
+                    this.animationTask = System.Threading.Tasks.Task.Run(() => { this.AnimationTask(); });
+                }
             }
         }
 
@@ -133,10 +138,12 @@ namespace MaViewer
 
         private async void AnimationTask()
         {
+            System.Threading.Tasks.Task task = null;
             try
             {
                 lock (refreshLock)
                 {
+                    task = this.animationTask;
                     if (mainTask == null)
                     {
                         mainTask = System.Threading.Tasks.Task.Run(() => { MainTask(); });
@@ -168,7 +175,7 @@ namespace MaViewer
                         await Delay(System.Math.Max(delay - 5, 5));
                     }
 
-                    if (!this.animationFlag) break;
+                    if (!this.animationFlag || this.animationTask != task) break;
                     // Frame selection runs on the UI thread so it does not change the active frame
                     // while the form is drawing the image.
                     form.Invoke((System.Action)(() =>
@@ -203,6 +210,9 @@ namespace MaViewer
                                 // shortened to 5 ms.
                                 sleepskip = true;
                             }
+                            // With a finite loop count the animation stops on the first frame once that
+                            // many loops have played.
+                            if (this.frameCount == 0 && this.maxLoopCount > 0 && this.loopCount >= this.maxLoopCount) this.animationFlag = false;
                         }
                     }));
 
@@ -212,8 +222,12 @@ namespace MaViewer
             {
                 System.Console.WriteLine("Animation Task Error: " + ex.StackTrace);
             }
-            this.animationTask = null;
-            this.animationFlag = false;
+            lock (refreshLock)
+            {
+                if (this.animationTask != task) return;
+                this.animationTask = null;
+                this.animationFlag = false;
+            }
 
         }
 

@@ -183,7 +183,7 @@ namespace MaViewer
             {
                 // With no border, the right, top and bottom strips (that GrablePanel hands on) resize
                 // the window; LParam carries screen coordinates as in GrablePanel.
-                Point pos = this.PointToClient(new Point(m.LParam.ToInt32() & 0xFFFF, m.LParam.ToInt32() >> 16));
+                Point pos = this.PointToClient(new Point((short)m.LParam.ToInt64(), (short)(m.LParam.ToInt64() >> 16)));
                 bool right = pos.X > this.ClientSize.Width - HIT_MARGIN;
                 if (pos.Y < HIT_MARGIN) m.Result = (IntPtr)(right ? HTTOPRIGHT : HTTOP);
                 else if (pos.Y > this.ClientSize.Height - HIT_MARGIN) m.Result = (IntPtr)(right ? HTBOTTOMRIGHT : HTBOTTOM);
