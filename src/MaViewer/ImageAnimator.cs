@@ -9,7 +9,7 @@ namespace MaViewer
         /// <summary>
         /// GDI+ property tags read below as the per-frame delay list and the loop count.
         /// </summary>
-        private const int FrameDelay = 0x5100, Frames = 0x5101;
+        private const int FrameDelay = 0x5100, LoopCount = 0x5101;
 
         public System.Drawing.Image image = null;
         public System.Drawing.Image[] images = null;
@@ -66,7 +66,7 @@ namespace MaViewer
             this.frameDelays = new int[this.maxFrameCount];
             this.piDelay = image.GetPropertyItem(FrameDelay);
             // A GIF without a loop-count extension has no such tag and loops for ever, as with 0.
-            this.piLoopCount = System.Array.IndexOf(image.PropertyIdList, Frames) >= 0 ? image.GetPropertyItem(Frames) : null;
+            this.piLoopCount = System.Array.IndexOf(image.PropertyIdList, LoopCount) >= 0 ? image.GetPropertyItem(LoopCount) : null;
             // libgdiplus holds only the active frame's delay, so a list shorter than one per frame
             // is read again after selecting each frame.
             bool perFrame = this.piDelay.Value.Length < this.maxFrameCount * 4;
