@@ -44,7 +44,7 @@ namespace MaViewer
         private static object refreshLock = new object();
 
         [System.Runtime.InteropServices.DllImport("Winmm.dll")]
-        public static extern uint timeBeginPeriod(uint uuPeriod);
+        public static extern uint timeBeginPeriod(uint uPeriod);
 
 
         // コンストラクタ
