@@ -288,7 +288,7 @@ namespace MaViewer
                     }
                     // Redraws are at most about every 15 ms, polled in 1 ms sleeps that the timer
                     // period set to 1 ms keeps close to their requested length.
-                    while (stopwatch.ElapsedMilliseconds < (long)15)
+                    while (stopwatch.ElapsedMilliseconds < 15)
                     {
                         await Delay(1);
                     }
