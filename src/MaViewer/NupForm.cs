@@ -64,8 +64,8 @@ namespace MaViewer
                 // row from the list index with maxW.
                 for (int j = 0; j < 5; j++)
                 {
-                    int btnw = i;
-                    int btnh = j;
+                    int btnh = i;
+                    int btnw = j;
                     Button button = new Button();
                     button.Top = i * hh;
                     button.Left = j * ww;
@@ -74,14 +74,14 @@ namespace MaViewer
                     button.MouseEnter += (s, e) =>
                     {
                         // w takes the column index j and h the row index i.
-                        w = btnh;
-                        h = btnw;
+                        w = btnw;
+                        h = btnh;
                         SetColor();
                     };
                     button.MouseClick += (s, e) =>
                     {
-                        w = btnh+1;
-                        h = btnw+1;
+                        w = btnw+1;
+                        h = btnh+1;
                         this.DialogResult = DialogResult.OK;
                         this.Close();
                     };
