@@ -58,11 +58,10 @@ namespace MaViewer
             // 40 × 5 = 200 square, which replaces the designer's size.
             ClientSize = new Size(ww * maxW, hh * maxW);
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < maxW; i++)
             {
-                // The count of 5 here must equal maxW, because SetColor recovers the column and
-                // row from the list index with maxW.
-                for (int j = 0; j < 5; j++)
+                // SetColor recovers the column and row from the list index with maxW.
+                for (int j = 0; j < maxW; j++)
                 {
                     int btnh = i;
                     int btnw = j;
